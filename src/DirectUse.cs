@@ -23,6 +23,8 @@ internal static class DirectUse
     {
         float reach = player.m_maxInteractDistance + fire.Fire.GetHoverOffset();
         var eye = player.GetEyePoint();
+        // Measures from the eye to the nearest solid collider surface rather than the fire's
+        // pivot, so large fires such as a bonfire stay reachable from their edge.
         foreach (var collider in fire.GetComponentsInChildren<Collider>())
             if (collider.enabled && !collider.isTrigger &&
                 (collider.ClosestPoint(eye) - eye).sqrMagnitude < reach * reach) return true;
@@ -65,12 +67,16 @@ internal static class DirectUse
 
     internal static void Request(FireRuntime fire, long sender, ZDOID playerId, string request)
     {
+        // The owner re-checks every condition itself because the requester's view of the fire
+        // may be stale.
         if (!Plugin.Running || !fire.Valid || !fire.View.IsOwner() ||
             !fire.Burning || fire.Active(Plugin.Now, out _, out _) || Reserved(fire)) return;
         if (string.IsNullOrEmpty(request) || request.Length != 32) return;
         var requester = ZNetScene.instance.FindInstance(playerId);
         var player = requester != null ? requester.GetComponent<Player>() : null;
         var view = player != null ? player.GetComponent<ZNetView>() : null;
+        // The sender must own the player object it names, so one client cannot request on
+        // behalf of another player.
         if (view == null || !view.IsValid() || view.GetZDO().GetOwner() != sender ||
             player!.IsDead() || !InReach(fire, player)) return;
         var zdo = fire.View.GetZDO();

@@ -27,7 +27,7 @@ public sealed class Plugin:BaseUnityPlugin {
  /// <summary>
  /// Unscaled time keeps the 0.1 s throttle running when the time scale is zero.
  /// </summary>
- void Update(){if(Time.unscaledTime<nextScan)return;nextScan=Time.unscaledTime+.1f;DirectUse.Tick();FireRuntime.TickAuthority();if(HasGraphics)FireRuntime.SelectVisuals();}
+ void Update(){if(Time.unscaledTime<nextScan)return;nextScan=Time.unscaledTime+.1f;DirectUse.Tick();FireRuntime.TickAuthority();Blessings.Tick();if(HasGraphics)FireRuntime.SelectVisuals();}
  void LateUpdate(){if(HasGraphics)FireRuntime.TickVisuals();}
  void OnApplicationQuit(){quitting=true;DirectUse.Cancel();}
  void OnDisable(){DirectUse.Cancel();FireRuntime.RestoreAll();}
@@ -35,7 +35,7 @@ public sealed class Plugin:BaseUnityPlugin {
  /// Quitting skips unhooking from the game databases and scene, and only the owned objects are
  /// destroyed.
  /// </summary>
- void OnDestroy(){DirectUse.Cancel();FireRuntime.DetachAll();if(harmony!=null)harmony.UnpatchSelf();Registration.Dispose(quitting);if(Instance==this)Instance=null;}
+ void OnDestroy(){DirectUse.Cancel();FireRuntime.DetachAll();if(harmony!=null)harmony.UnpatchAll(Id);Registration.Dispose(quitting);Blessings.Dispose();if(Instance==this)Instance=null;}
  internal static void Log(string message){if(Instance!=null)Instance.Logger.LogInfo(message);}
  internal static void Warn(string message){if(Instance!=null)Instance.Logger.LogWarning(message);}
  /// <summary>
