@@ -1,0 +1,78 @@
+using System;
+using System.Linq;
+using BepInEx.Bootstrap;
+using FireSalts;
+using UnityEngine;
+using Xunit;
+
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+namespace FireSalts.Tests;
+
+/// <summary>
+/// Each test loads the plug-in as the loader does into a fresh world, and unloads it after.
+/// </summary>
+public abstract class WorldTest : IDisposable
+{
+    protected readonly Plugin Plugin;
+    protected static Player Player => World.Player;
+
+    protected WorldTest()
+    {
+        Plugin = (Plugin)Chainloader.Load(typeof(Plugin).Assembly).Single();
+        World.Build();
+    }
+
+    public void Dispose()
+    {
+        if (Plugin) UnityEngine.Object.Destroy(Plugin.gameObject);
+        World.Reset();
+    }
+
+    protected static ItemDrop.ItemData Salt(string name) =>
+        Player.GetInventory().GetAllItems().FirstOrDefault(i => i.m_shared.m_name == name + " Salts");
+
+    protected static ItemDrop.ItemData Craft(string name)
+    {
+        Assert.True(Player.Craft(ObjectDB.instance.m_recipes.First(r => r.name == "Recipe_FireSalts_" + name)));
+        return Salt(name);
+    }
+
+    protected static Fireplace Fire(string name) => World.Fires[name];
+    internal static FireRuntime Runtime(string name) => Fire(name).GetComponent<FireRuntime>();
+    protected static ZDO Zdo(Component fire) => fire.GetComponent<ZNetView>().GetZDO();
+    protected static int ActiveSalt(string name) => Runtime(name).Active(Plugin.Now, out int salt, out _) ? salt : 0;
+
+    protected static void Goto(string name)
+    {
+        Player.transform.position = Fire(name).transform.position + new Vector3(0, 0, 1.5f);
+        Player.SetHoverObject(Fire(name).gameObject);
+    }
+
+    /// <summary>Salts a fire as the owner's use does.</summary>
+    protected static void UseOn(string fire, string salt)
+    {
+        Goto(fire);
+        Player.UseHotbarItem(Salt(salt) ?? Craft(salt));
+    }
+
+    protected static void Effect(StatusEffect effect, string name, float seconds)
+    {
+        effect.name = effect.m_name = name;
+        effect.m_ttl = seconds;
+        Player.GetSEMan().AddStatusEffect(effect);
+    }
+
+    protected static void Rest(float seconds) => Effect(ScriptableObject.CreateInstance<StatusEffect>(), "Rested", seconds);
+
+    /// <summary>Earns a salt's blessing by sitting 10 s, while Rested, by the fire pit salted with it.</summary>
+    protected static void Bless(int salt)
+    {
+        Rest(300);
+        Zdo(Fire("fire_pit")).Set(Rules.StateKey, Rules.Pack(salt, Plugin.Now));
+        Goto("fire_pit");
+        Player.m_sitting = true;
+        World.Run(10.5f);
+        Player.m_sitting = false;
+    }
+}
