@@ -32,9 +32,13 @@ public abstract class WorldTest : IDisposable
     protected static ItemDrop.ItemData Salt(string name) =>
         Player.GetInventory().GetAllItems().FirstOrDefault(i => i.m_shared.m_name == name + " Salts");
 
+    /// <summary>Crafts a salt, and first the salts that a blend takes.</summary>
     protected static ItemDrop.ItemData Craft(string name)
     {
-        Assert.True(Player.Craft(ObjectDB.instance.m_recipes.First(r => r.name == "Recipe_FireSalts_" + name)));
+        var recipe = ObjectDB.instance.m_recipes.First(r => r.name == "Recipe_FireSalts_" + name);
+        foreach (var input in recipe.m_resources.Select(r => r.m_resItem.name).Where(n => n.StartsWith("FireSalts_")))
+            if (Salt(input[10..]) == null) Craft(input[10..]);
+        Assert.True(Player.Craft(recipe));
         return Salt(name);
     }
 
