@@ -14,10 +14,8 @@ namespace BepInEx
     [AttributeUsage(AttributeTargets.Class)]
     public sealed class BepInPlugin : Attribute
     {
-        public string GUID { get; }
         public string Name { get; }
-        public Version Version { get; }
-        public BepInPlugin(string guid, string name, string version) { GUID = guid; Name = name; Version = new Version(version); }
+        public BepInPlugin(string guid, string name, string version) { Name = name; }
     }
 
     public abstract class BaseUnityPlugin : MonoBehaviour
@@ -117,11 +115,10 @@ namespace BepInEx.Configuration
     public sealed class ConfigEntry<T> : ConfigEntryBase
     {
         private T value;
-        public T DefaultValue { get; }
 
         internal ConfigEntry(string key, T defaultValue, ConfigDescription description)
         {
-            Key = key; Description = description; DefaultValue = defaultValue; Value = defaultValue;
+            Key = key; Description = description; Value = defaultValue;
         }
 
         public T Value

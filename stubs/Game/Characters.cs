@@ -29,7 +29,6 @@ public sealed class HitData
 
 public class Character : MonoBehaviour
 {
-    public string m_name = "";
     public float m_health = 100;
     public bool m_dead, m_inAttack, m_teleporting, m_inLiquid, m_underRoof;
     protected ZNetView m_nview;

@@ -144,7 +144,6 @@ public sealed class GameObject : Object
 
     public T GetComponent<T>() => components.Where(c => c).OfType<T>().FirstOrDefault();
     public T[] GetComponents<T>() => components.Where(c => c).OfType<T>().ToArray();
-    public Component GetComponent(Type type) => components.FirstOrDefault(c => c && type.IsInstanceOfType(c));
 
     public T GetComponentInParent<T>()
     {

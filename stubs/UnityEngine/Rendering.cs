@@ -57,10 +57,7 @@ namespace UnityEngine
 
     public sealed class Sprite : Object
     {
-        public Texture2D texture { get; private set; }
-        public Rect rect { get; private set; }
-        public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot, float pixelsPerUnit) =>
-            new() { texture = texture, rect = rect };
+        public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot, float pixelsPerUnit) => new();
         public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot, float pixelsPerUnit, uint extrude, SpriteMeshType meshType) =>
             Create(texture, rect, pivot, pixelsPerUnit);
     }
@@ -92,7 +89,6 @@ namespace UnityEngine
     public sealed class MaterialPropertyBlock
     {
         internal Dictionary<string, Color> colors = new();
-        public bool isEmpty => colors.Count == 0;
         public void SetColor(string property, Color color) => colors[property] = color;
         public Color GetColor(string property) => colors.TryGetValue(property, out var c) ? c : default;
     }
