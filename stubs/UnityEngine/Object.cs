@@ -30,19 +30,15 @@ public class Object
     /// <summary>A shallow copy; components copy what they own in OnCloned.</summary>
     internal virtual Object Clone() { var copy = (Object)MemberwiseClone(); copy.destroyed = false; return copy; }
 
-    public static T Instantiate<T>(T original) where T : Object
+    public static T Instantiate<T>(T original) where T : ScriptableObject
     {
-        if (original is GameObject go) return (T)(Object)Instantiate(go, null, false);
         var copy = (T)original.Clone();
         copy.name = original.name + "(Clone)";
         return copy;
     }
 
-    public static GameObject Instantiate(GameObject original, Vector3 position, Quaternion rotation)
-    {
-        var copy = Copy(original, null, position, rotation);
-        return copy;
-    }
+    public static GameObject Instantiate(GameObject original, Vector3 position, Quaternion rotation) =>
+        Copy(original, null, position, rotation);
 
     public static GameObject Instantiate(GameObject original, Transform parent, bool worldPositionStays) =>
         Copy(original, parent, original.transform.localPosition, original.transform.localRotation);
