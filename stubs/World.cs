@@ -80,6 +80,23 @@ public static class World
         Creature = creature.AddComponent<Character>();
     }
 
+    /// <summary>Stands the player 1.5 m from a fire, looking at it.</summary>
+    public static void Goto(Fireplace fire)
+    {
+        Player.transform.position = fire.transform.position + new Vector3(0, 0, 1.5f);
+        Player.SetHoverObject(fire.gameObject);
+    }
+
+    /// <summary>Gives the player a status effect of that name and time, in place of one it has.</summary>
+    public static T Give<T>(string name, float seconds) where T : StatusEffect
+    {
+        var effect = ScriptableObject.CreateInstance<T>();
+        effect.name = effect.m_name = name;
+        effect.m_ttl = seconds;
+        Player.GetSEMan().RemoveStatusEffect(name.GetStableHashCode());
+        return (T)Player.GetSEMan().AddStatusEffect(effect);
+    }
+
     /// <summary>Destroys the world and everything left in it.</summary>
     public static void Reset()
     {

@@ -63,9 +63,7 @@ public class BlessingTests : WorldTest
     public void DryingIsFasterOutOfLiquidAndRain()
     {
         Bless(1);
-        var wet = ScriptableObject.CreateInstance<SE_Wet>();
-        Effect(wet, "Wet", 120);
-        wet = (SE_Wet)Player.GetSEMan().GetStatusEffect("Wet".GetStableHashCode());
+        var wet = World.Give<SE_Wet>("Wet", 120);
         float Dried() { float before = wet.m_time; World.Run(1); return wet.m_time - before; }
         Assert.Equal(1.25f, Dried(), 3);
         Player.m_inLiquid = true;

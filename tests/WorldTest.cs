@@ -47,11 +47,7 @@ public abstract class WorldTest : IDisposable
     protected static ZDO Zdo(Component fire) => fire.GetComponent<ZNetView>().GetZDO();
     protected static int ActiveSalt(string name) => Runtime(name).Active(Plugin.Now, out int salt, out _) ? salt : 0;
 
-    protected static void Goto(string name)
-    {
-        Player.transform.position = Fire(name).transform.position + new Vector3(0, 0, 1.5f);
-        Player.SetHoverObject(Fire(name).gameObject);
-    }
+    protected static void Goto(string name) => World.Goto(Fire(name));
 
     /// <summary>Salts a fire as the owner's use does.</summary>
     protected static void UseOn(string fire, string salt)
@@ -60,14 +56,7 @@ public abstract class WorldTest : IDisposable
         Player.UseHotbarItem(Salt(salt) ?? Craft(salt));
     }
 
-    protected static void Effect(StatusEffect effect, string name, float seconds)
-    {
-        effect.name = effect.m_name = name;
-        effect.m_ttl = seconds;
-        Player.GetSEMan().AddStatusEffect(effect);
-    }
-
-    protected static void Rest(float seconds) => Effect(ScriptableObject.CreateInstance<StatusEffect>(), "Rested", seconds);
+    protected static void Rest(float seconds) => World.Give<StatusEffect>("Rested", seconds);
 
     /// <summary>Earns a salt's blessing by sitting 10 s, while Rested, by the fire pit salted with it.</summary>
     protected static void Bless(int salt)

@@ -35,10 +35,7 @@ while ((line = Console.ReadLine()) != null)
             if (recipe == null) Console.WriteLine("No recipe for " + arg + ".");
             else player.Craft(recipe);
             break;
-        case "goto" when Fire(arg) is { } fire:
-            player.transform.position = fire.transform.position + new Vector3(0, 0, 1.5f);
-            player.SetHoverObject(fire.gameObject);
-            break;
+        case "goto" when Fire(arg) is { } fire: World.Goto(fire); break;
         case "move":
             player.transform.position = new Vector3(Number(arg), 0, Number(words.Length > 2 ? words[2] : "0"));
             player.SetHoverObject(null);
@@ -62,8 +59,8 @@ while ((line = Console.ReadLine()) != null)
             break;
         case "sit": player.m_sitting = true; break;
         case "stand": player.m_sitting = false; break;
-        case "rest": Effect(ScriptableObject.CreateInstance<StatusEffect>(), "Rested", Number(arg)); break;
-        case "wet": Effect(ScriptableObject.CreateInstance<SE_Wet>(), "Wet", 120); break;
+        case "rest": World.Give<StatusEffect>("Rested", Number(arg)); break;
+        case "wet": World.Give<SE_Wet>("Wet", 120); break;
         case "equip" when Item(arg) is { } item: player.EquipItem(item); break;
         case "build":
             Console.WriteLine(player.PlacePiece() ? "Placed a piece." : "Hold a hammer, hoe or cultivator to build.");
@@ -118,14 +115,6 @@ ItemDrop.ItemData Item(string name) => player.GetInventory().GetAllItems().First
 ItemDrop.ItemData Salt(string name) => Item(name + " Salts");
 
 float Number(string text) => float.TryParse(text, NumberStyles.Float, CultureInfo.InvariantCulture, out float v) ? v : 0;
-
-void Effect(StatusEffect effect, string name, float seconds)
-{
-    effect.name = effect.m_name = name;
-    effect.m_ttl = seconds;
-    player.GetSEMan().RemoveStatusEffect(name.GetStableHashCode());
-    player.GetSEMan().AddStatusEffect(effect);
-}
 
 void Swing(Action<HitData> target)
 {
