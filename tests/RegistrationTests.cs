@@ -1,4 +1,5 @@
 using System.Linq;
+using BepInEx.Bootstrap;
 using UnityEngine;
 using Xunit;
 
@@ -73,5 +74,14 @@ public class RegistrationTests : WorldTest
         Assert.Equal(new[] { "Recipe_Hoe" }, ObjectDB.instance.m_recipes.Select(r => r.name));
         Assert.Null(Player.GetSEMan().GetStatusEffect(Blessings.EffectName.GetStableHashCode()));
         Assert.Empty(FireRuntime.Live);
+
+        // Quitting destroys the plug-in's own objects and leaves the game's databases as they are.
+        World.Reset();
+        Chainloader.Load(typeof(Plugin).Assembly);
+        World.Build();
+        var prefabs = Salts.All.Select(s => ObjectDB.instance.GetItemPrefab(s.Prefab)).ToArray();
+        Engine.Quit();
+        Assert.All(prefabs, p => Assert.False(p));
+        Assert.Equal(10, World.Database.m_recipes.Count);
     }
 }

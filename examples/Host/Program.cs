@@ -72,10 +72,11 @@ while ((line = Console.ReadLine()) != null)
             UnityEngine.Object.Destroy(plugin.gameObject);
             Console.WriteLine("Unloaded the plug-in.");
             break;
-        case "quit": return;
+        case "quit": Engine.Quit(); return;
         default: Console.WriteLine("Nothing done: unknown command, fire or item; type help."); break;
     }
 }
+Engine.Quit();
 
 void Status()
 {
@@ -118,6 +119,7 @@ float Number(string text) => float.TryParse(text, NumberStyles.Float, CultureInf
 
 void Swing(Action<HitData> target)
 {
+    if (player.GetRightItem() == null) { Console.WriteLine("Nothing to swing; equip a tool."); return; }
     bool swung = player.StartAttack();
     if (swung) target(player.Hit());
     Console.WriteLine((swung ? "Swung" : "Too tired to swing") + $"; stamina {player.GetStamina():F2}.");

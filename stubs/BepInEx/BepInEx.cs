@@ -107,9 +107,12 @@ namespace BepInEx.Configuration
         public ConfigDescription Description { get; protected set; }
         public abstract object BoxedValue { get; set; }
 
-        /// <summary>Sets the value from its text, as the configuration file holds it.</summary>
-        public void SetSerializedValue(string value) =>
-            BoxedValue = Convert.ChangeType(value, BoxedValue.GetType(), CultureInfo.InvariantCulture);
+        /// <summary>Sets the value from its text, as the configuration file holds it; text that can't be read is left with a warning.</summary>
+        public void SetSerializedValue(string value)
+        {
+            try { BoxedValue = Convert.ChangeType(value, BoxedValue.GetType(), CultureInfo.InvariantCulture); }
+            catch (FormatException) { new ManualLogSource("BepInEx").LogWarning($"Setting {Key} keeps {BoxedValue}: \"{value}\" could not be read."); }
+        }
     }
 
     public sealed class ConfigEntry<T> : ConfigEntryBase

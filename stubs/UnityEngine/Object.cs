@@ -293,10 +293,20 @@ public static class Engine
     public static void Frame(float seconds)
     {
         Time.Advance(seconds);
-        var live = objects.Where(o => o.activeInHierarchy).SelectMany(o => o.components.OfType<MonoBehaviour>()).ToArray();
+        var live = Live();
         foreach (var b in live) if (b.awoken && b.isActiveAndEnabled) Call(b, "Update");
         foreach (var b in live) if (b.awoken && b.isActiveAndEnabled) Call(b, "LateUpdate");
     }
+
+    /// <summary>Quits the game: sends OnApplicationQuit to the live behaviours, then destroys every object.</summary>
+    public static void Quit()
+    {
+        foreach (var b in Live()) if (b.awoken && b.isActiveAndEnabled) Call(b, "OnApplicationQuit");
+        Clear();
+    }
+
+    private static MonoBehaviour[] Live() =>
+        objects.Where(o => o.activeInHierarchy).SelectMany(o => o.components.OfType<MonoBehaviour>()).ToArray();
 
     /// <summary>Destroys every object, so that a new world starts from nothing.</summary>
     public static void Clear()
