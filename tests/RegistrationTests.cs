@@ -1,5 +1,4 @@
 using System.Linq;
-using BepInEx.Bootstrap;
 using UnityEngine;
 using Xunit;
 
@@ -77,8 +76,7 @@ public class RegistrationTests : WorldTest
 
         // Quitting destroys the plug-in's own objects and leaves the game's databases as they are.
         World.Reset();
-        Chainloader.Load(typeof(Plugin).Assembly);
-        World.Build();
+        Load();
         var prefabs = Salts.All.Select(s => ObjectDB.instance.GetItemPrefab(s.Prefab)).ToArray();
         Engine.Quit();
         Assert.All(prefabs, p => Assert.False(p));

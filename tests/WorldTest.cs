@@ -17,10 +17,14 @@ public abstract class WorldTest : IDisposable
     protected readonly Plugin Plugin;
     protected static Player Player => World.Player;
 
-    protected WorldTest()
+    protected WorldTest() => Plugin = Load();
+
+    /// <summary>Loads the plug-in as the loader does, then builds the world, so that it sees every Awake.</summary>
+    protected static Plugin Load()
     {
-        Plugin = (Plugin)Chainloader.Load(typeof(Plugin).Assembly).Single();
+        var plugin = (Plugin)Chainloader.Load(typeof(Plugin).Assembly).Single();
         World.Build();
+        return plugin;
     }
 
     public void Dispose()

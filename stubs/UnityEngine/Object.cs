@@ -294,19 +294,24 @@ public static class Engine
     {
         Time.Advance(seconds);
         var live = Live();
-        foreach (var b in live) if (b.awoken && b.isActiveAndEnabled) Call(b, "Update");
-        foreach (var b in live) if (b.awoken && b.isActiveAndEnabled) Call(b, "LateUpdate");
+        Send(live, "Update");
+        Send(live, "LateUpdate");
     }
 
     /// <summary>Quits the game: sends OnApplicationQuit to the live behaviours, then destroys every object.</summary>
     public static void Quit()
     {
-        foreach (var b in Live()) if (b.awoken && b.isActiveAndEnabled) Call(b, "OnApplicationQuit");
+        Send(Live(), "OnApplicationQuit");
         Clear();
     }
 
     private static MonoBehaviour[] Live() =>
         objects.Where(o => o.activeInHierarchy).SelectMany(o => o.components.OfType<MonoBehaviour>()).ToArray();
+
+    private static void Send(MonoBehaviour[] live, string message)
+    {
+        foreach (var b in live) if (b.awoken && b.isActiveAndEnabled) Call(b, message);
+    }
 
     /// <summary>Destroys every object, so that a new world starts from nothing.</summary>
     public static void Clear()
