@@ -232,7 +232,7 @@ internal static class Registration {
    float d=Math.Abs(x-32)/21f+Math.Abs(y-35)/25f;
    if(d<1f)pixels[y*64+x]=Color.Lerp(salt.Color*.55f,Color.white,x<32?.30f:.04f);
    if(d<.85f&&x<31)pixels[y*64+x]=salt.Color;
-   for(int i=0;i<salt.Id;i++)if(Math.Abs(x-(26+i*7))<=2&&y>=4&&y<=8)pixels[y*64+x]=Color.white;
+   for(int i=0;i<salt.Id;i++)if(Math.Abs(x-(4+i*7))<=2&&y>=4&&y<=8)pixels[y*64+x]=Color.white;
    // Checkered 3-pixel cells in the top-right corner.
    if(x>=52&&y>=52)pixels[y*64+x]=((x/3+y/3)%2==0?Color.magenta:Color.black);
   }

@@ -49,7 +49,7 @@ internal static class PaletteMath
     private static Rgb Hue(float h)
     {
         // Six sectors; channels stay between 0.18 and 1, so the color never goes fully dark.
-        // Sector 6 is reachable only at h = 1 and falls to the default case.
+        // Sector 6 is reachable only at h = 1 and wraps to case 0, the color the default case ends on.
         float s = h * 6; int sector = (int)s; float f = s - sector;
         float rising = .18f + .82f * f;
         float falling = 1 - .82f * f;

@@ -26,6 +26,8 @@ public class RegistrationTests : WorldTest
             var recipe = ObjectDB.instance.m_recipes.Single(r => r.m_item && r.m_item.gameObject == prefab);
             Assert.Equal((3, "piece_workbench"), (recipe.m_amount, recipe.m_craftingStation.name));
         }
+        // Each drawn icon differs, so a blend is told from the salt of its own colour by its pips.
+        Assert.Equal(9, Salts.All.Select(s => string.Join(" ", ObjectDB.instance.GetItemPrefab(s.Prefab).GetComponent<ItemDrop>().m_itemData.m_shared.m_icons[0].texture.GetPixels())).Distinct().Count());
         Assert.Equal(new[] { "2 Resin", "1 Coal", "1 GreydwarfEye" }, Requirements(ObjectDB.instance.m_recipes.Single(r => r.name == "Recipe_FireSalts_Seaglass")));
         Assert.Equal(new[] { "1 FireSalts_Roseember", "1 FireSalts_Moonviolet", "1 FireSalts_Sunamber", "1 Coal" },
             Requirements(ObjectDB.instance.m_recipes.Single(r => r.name == "Recipe_FireSalts_Cinderblend")));

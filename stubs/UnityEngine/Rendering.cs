@@ -37,7 +37,9 @@ namespace UnityEngine
         {
             this.width = width; this.height = height;
         }
-        public void SetPixels(Color[] colors) { }
+        private Color[] pixels;
+        public void SetPixels(Color[] colors) { pixels = (Color[])colors.Clone(); }
+        public Color[] GetPixels() => pixels;
         public void Apply() { }
     }
 
@@ -57,7 +59,8 @@ namespace UnityEngine
 
     public sealed class Sprite : Object
     {
-        public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot, float pixelsPerUnit) => new();
+        public Texture2D texture { get; private set; }
+        public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot, float pixelsPerUnit) => new() { texture = texture };
         public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot, float pixelsPerUnit, uint extrude, SpriteMeshType meshType) =>
             Create(texture, rect, pivot, pixelsPerUnit);
     }
