@@ -1,3 +1,4 @@
+using System.Collections.Generic;
 using System.Linq;
 using UnityEngine;
 using Xunit;
@@ -16,18 +17,19 @@ public class RegistrationTests : WorldTest
         Plugin.Volume.Value = 3;
         Assert.Equal(1, Plugin.Volume.Value);
 
+        // Each drawn icon differs, so a blend is told from the salt of its own colour by its pips.
+        var icons = new HashSet<string>();
         foreach (var salt in Salts.All)
         {
             var prefab = ObjectDB.instance.GetItemPrefab(salt.Prefab);
             var shared = prefab.GetComponent<ItemDrop>().m_itemData.m_shared;
             Assert.Equal((salt.Name, 20, .1f), (shared.m_name, shared.m_maxStackSize, shared.m_weight));
             Assert.True(shared.m_icons.Single());
+            Assert.True(icons.Add(string.Join(" ", shared.m_icons[0].texture.GetPixels())));
             Assert.Same(prefab, ZNetScene.instance.GetPrefab(salt.Prefab));
             var recipe = ObjectDB.instance.m_recipes.Single(r => r.m_item && r.m_item.gameObject == prefab);
             Assert.Equal((3, "piece_workbench"), (recipe.m_amount, recipe.m_craftingStation.name));
         }
-        // Each drawn icon differs, so a blend is told from the salt of its own colour by its pips.
-        Assert.Equal(9, Salts.All.Select(s => string.Join(" ", ObjectDB.instance.GetItemPrefab(s.Prefab).GetComponent<ItemDrop>().m_itemData.m_shared.m_icons[0].texture.GetPixels())).Distinct().Count());
         Assert.Equal(new[] { "2 Resin", "1 Coal", "1 GreydwarfEye" }, Requirements(ObjectDB.instance.m_recipes.Single(r => r.name == "Recipe_FireSalts_Seaglass")));
         Assert.Equal(new[] { "1 FireSalts_Roseember", "1 FireSalts_Moonviolet", "1 FireSalts_Sunamber", "1 Coal" },
             Requirements(ObjectDB.instance.m_recipes.Single(r => r.name == "Recipe_FireSalts_Cinderblend")));
