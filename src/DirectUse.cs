@@ -119,7 +119,7 @@ internal static class DirectUse
         // The state is written only after one item is actually removed; if packing or removal
         // fails, the fire is left unchanged.
         if (packed.Length == 0 || !inventory.RemoveItem(item, 1)) return;
-        fire.View.GetZDO().Set("teldalio.firesalts.state.v1", packed);
+        fire.View.GetZDO().Set(Rules.StateKey, packed);
         player.Message(MessageHud.MessageType.Center, "Added " + salt.Name + " to the fire.");
         Plugin.Log("Direct use consumed exactly one " + salt.Prefab + " at " + fire.Prefab);
     }

@@ -73,17 +73,17 @@ internal static class EffectAssets
                 // rate 88200 = 44100×2, block align 2.
                 if (Tag(r) != "RIFF" || r.ReadInt32() != wav.Length - 8 || Tag(r) != "WAVE" ||
                     Tag(r) != "fmt " || r.ReadInt32() != 16 || r.ReadInt16() != 1 || r.ReadInt16() != 1 ||
-                    r.ReadInt32() != 44100 || r.ReadInt32() != 88200 || r.ReadInt16() != 2 ||
+                    r.ReadInt32() != ReactionTimeline.SampleRate || r.ReadInt32() != 88200 || r.ReadInt16() != 2 ||
                     r.ReadInt16() != 16 || Tag(r) != "data") throw new InvalidDataException("Unexpected embedded PCM format");
                 int bytes = r.ReadInt32();
-                const int expectedSamples = 44100 * 30;
+                const int expectedSamples = ReactionTimeline.SampleRate * Rules.DurationSeconds;
                 // Requires exactly 30 s: 1,323,000 samples, 2,646,000 data bytes, 2,646,044 bytes
                 // in total, under the 3,000,000 cap.
                 if (bytes != expectedSamples * 2 || wav.Length != 44 + bytes) throw new InvalidDataException("Audio duration/size mismatch");
                 var samples = new float[expectedSamples];
                 // Dividing by 32768 maps each 16-bit sample into [-1, 1).
                 for (int i = 0; i < expectedSamples; i++) samples[i] = r.ReadInt16() / 32768f;
-                Reaction = AudioClip.Create("FireSalts_LicensedReactionSync", expectedSamples, 1, 44100, false);
+                Reaction = AudioClip.Create("FireSalts_LicensedReactionSync", expectedSamples, 1, ReactionTimeline.SampleRate, false);
                 if (!Reaction.SetData(samples, 0)) throw new InvalidDataException("Audio sample upload failed");
             }
             Ready = true;

@@ -20,7 +20,7 @@ namespace FireSalts
         internal double LastCuePhase, LastCueError;
         internal int ParticleCount { get { int n = 0; foreach (ParticleSystem s in systems) if (s != null) n += s.particleCount; return n; } }
         internal bool AudioPlaying { get { return sound != null && sound.isPlaying; } }
-        internal double AudioPhase { get { return sound != null ? sound.timeSamples / 44100.0 : 0.0; } }
+        internal double AudioPhase { get { return sound != null ? sound.timeSamples / (double)ReactionTimeline.SampleRate : 0.0; } }
 
         internal FireAccents(FireRuntime fire, double age)
         {
@@ -41,7 +41,7 @@ namespace FireSalts
                 ParticleSystem system = child.AddComponent<ParticleSystem>(); systems[i] = system;
                 // Emission and shape are disabled; every particle comes from explicit Emit calls
                 // timed to the audio cues.
-                var main = system.main; main.playOnAwake = false; main.loop = true; main.duration = 30f; main.maxParticles = capacity[i];
+                var main = system.main; main.playOnAwake = false; main.loop = true; main.duration = Rules.DurationSeconds; main.maxParticles = capacity[i];
                 main.startLifetime = 1.0f; main.startSpeed = 0f; main.startSize = 0.10f; main.gravityModifier = i < 2 ? 0.18f : 0f;
                 main.simulationSpace = ParticleSystemSimulationSpace.World; main.cullingMode = ParticleSystemCullingMode.AlwaysSimulate;
                 var emission = system.emission; emission.enabled = false; var shape = system.shape; shape.enabled = false; var co = system.collision; co.enabled = false;
@@ -64,10 +64,10 @@ namespace FireSalts
 
         internal void Tick(Salt salt, double age)
         {
-            if (root == null || age < 0 || age >= 30) return;
+            if (root == null || age < 0 || age >= Rules.DurationSeconds) return;
             // 144 is 12 squared, matching maxDistance. Late joiners get no sound during the first
             // 1.25 s opening.
-            bool inRange = Plugin.Instance.Sound.Value && Player.m_localPlayer != null && (Player.m_localPlayer.transform.position - fire.Center).sqrMagnitude <= 144f && (fresh || age >= 1.25);
+            bool inRange = Plugin.Instance.Sound.Value && Player.m_localPlayer != null && (Player.m_localPlayer.transform.position - fire.Center).sqrMagnitude <= 144f && (fresh || age >= ReactionTimeline.IntroSeconds);
             sound.volume = Plugin.Instance.Volume.Value;
             if (!inRange)
             {
@@ -83,7 +83,7 @@ namespace FireSalts
                 {
                     // The playhead jumps to the elapsed age; for example, age 10.5 s gives sample
                     // 463050. It is clamped to the last valid sample.
-                    sound.timeSamples = Math.Min(sound.clip.samples - 1, (int)(age * 44100));
+                    sound.timeSamples = Math.Min(sound.clip.samples - 1, (int)(age * ReactionTimeline.SampleRate));
                     sound.Play(); AudioStarts++; nextSyncCheck = age + 1.0;
                 }
                 else if (age >= nextSyncCheck)
@@ -91,7 +91,7 @@ namespace FireSalts
                     nextSyncCheck = age + 1.0;
                     // Drift is checked once per second, and a correction is made only beyond 0.25
                     // s, which avoids audible seeking every frame.
-                    if (Math.Abs(AudioPhase - age) > 0.25) sound.timeSamples = Math.Min(sound.clip.samples - 1, (int)(age * 44100));
+                    if (Math.Abs(AudioPhase - age) > 0.25) sound.timeSamples = Math.Min(sound.clip.samples - 1, (int)(age * ReactionTimeline.SampleRate));
                 }
             }
             wasPlaying = sound.isPlaying; if (wasPlaying) lastAudioPhase = AudioPhase;
@@ -132,7 +132,7 @@ namespace FireSalts
         {
             // Skips the particle when its own role is full or when 24 particles are alive in
             // total.
-            ParticleSystem system = systems[role]; if (system.particleCount >= system.main.maxParticles || ParticleCount >= 24) return;
+            ParticleSystem system = systems[role]; if (system.particleCount >= system.main.maxParticles || ParticleCount >= Rules.MaxExtraParticles) return;
             system.Emit(new ParticleSystem.EmitParams
             {
                 position = root.transform.position, velocity = velocity, startColor = color, startLifetime = life, startSize = size, rotation = rotation

@@ -37,13 +37,13 @@ internal sealed class FireRuntime : MonoBehaviour
         var runtime = fire.gameObject.AddComponent<FireRuntime>();
         runtime.Fire = fire; runtime.View = view; runtime.Prefab = match;
         // The RPC name must stay the same as the one unregistered in OnDestroy.
-        view.Register("FireSalts_RequestUse_v2", (long sender, ZDOID player, string token) => DirectUse.Request(runtime, sender, player, token));
+        view.Register(DirectUse.Rpc, (long sender, ZDOID player, string token) => DirectUse.Request(runtime, sender, player, token));
         Live.Add(runtime);
     }
 
     private void OnDestroy()
     {
-        if (View != null) View.Unregister("FireSalts_RequestUse_v2");
+        if (View != null) View.Unregister(DirectUse.Rpc);
         // Visuals are put back before leaving Live so the particles and lights are not left
         // tinted.
         Restore();
@@ -57,7 +57,7 @@ internal sealed class FireRuntime : MonoBehaviour
         salt = 0; start = 0;
         // An absent state reads as empty, which TryState decides on; an invalid view is always
         // inactive.
-        return Valid && Rules.TryState(View.GetZDO().GetString("teldalio.firesalts.state.v1", ""), now, out salt, out start);
+        return Valid && Rules.TryState(View.GetZDO().GetString(Rules.StateKey, ""), now, out salt, out start);
     }
 
     internal bool Contains(Vector3 world)
@@ -73,7 +73,7 @@ internal sealed class FireRuntime : MonoBehaviour
         if (!Plugin.Running || ZNet.instance == null || Live.Count == 0) return;
         // At most 16 fires are scanned per tick, round robin, so many fires spread their cost over
         // several ticks.
-        long now = Plugin.Now; int budget = Math.Min(Live.Count, 16);
+        long now = Plugin.Now; int budget = Math.Min(Live.Count, Rules.MaxScansPerTick);
         for (int i = 0; i < budget; i++)
         {
             // The cursor wraps here rather than after the increment because Live can shrink
@@ -92,7 +92,7 @@ internal sealed class FireRuntime : MonoBehaviour
         {
             // Clears stale state once the fire goes out or the salt expires, and writes only when
             // it is non-empty to avoid needless ZDO changes.
-            if (zdo.GetString("teldalio.firesalts.state.v1", "").Length > 0) zdo.Set("teldalio.firesalts.state.v1", "");
+            if (zdo.GetString(Rules.StateKey, "").Length > 0) zdo.Set(Rules.StateKey, "");
         }
         // A fire that is out, already tinted or reserved by a direct use takes no further salt.
         if (!burning || active || DirectUse.Reserved(this)) return;
@@ -113,7 +113,7 @@ internal sealed class FireRuntime : MonoBehaviour
             if (drop == null || !visited.Add(drop)) continue;
             var salt = Salts.Get(drop); var zNet = drop.GetComponent<ZNetView>();
             if (salt == null || zNet == null || !zNet.IsValid() || !Contains(drop.transform.position)) continue;
-            var data = zNet.GetZDO(); long armed = data.GetLong("teldalio.firesalts.armed.v1", 0);
+            var data = zNet.GetZDO(); long armed = data.GetLong(Rules.ArmedKey, 0);
             // When fire volumes overlap, only the nearest fire may consume, so one salt never
             // tints two fires.
             if (!Rules.IsArmed(armed, now) || NearestContaining(drop.transform.position) != this) continue;
@@ -124,11 +124,11 @@ internal sealed class FireRuntime : MonoBehaviour
             // Rechecked after Load, since ownership and stack data can have changed since the
             // first checks.
             if (!Rules.CanConsume(View.IsOwner(), zNet.IsOwner(), Burning, Active(now, out _, out _), Contains(drop.transform.position),
-                    drop.m_itemData.m_stack, salt.Id, data.GetLong("teldalio.firesalts.armed.v1", 0), now) || !drop.CanPickup(true)) continue;
-            void Store(long value) { data.Set("teldalio.firesalts.armed.v1", value); }
-            if (Reaction.Apply(salt.Id, now, armed, Store, drop.RemoveOne, state => zdo.Set("teldalio.firesalts.state.v1", state)))
+                    drop.m_itemData.m_stack, salt.Id, data.GetLong(Rules.ArmedKey, 0), now) || !drop.CanPickup(true)) continue;
+            void Store(long value) { data.Set(Rules.ArmedKey, value); }
+            if (Reaction.Apply(salt.Id, now, armed, Store, drop.RemoveOne, state => zdo.Set(Rules.StateKey, state)))
             {
-                Plugin.Log("Consumed one " + salt.Prefab + " at " + Prefab + "; shared deadline " + Rules.Expiry(now, 30));
+                Plugin.Log("Consumed one " + salt.Prefab + " at " + Prefab + "; shared deadline " + Rules.Expiry(now, Rules.DurationSeconds));
                 // Consumes at most one salt per scan.
                 return;
             }
@@ -164,10 +164,10 @@ internal sealed class FireRuntime : MonoBehaviour
             if (!wanted || !fire.Burning || !fire.Active(now, out _, out _)) continue;
             fire.distance = (fire.Center - player.transform.position).sqrMagnitude;
             // Compared in squared units: 32 * 32 = 1024 is 32 m.
-            if (fire.distance <= 32f * 32f) nearest.Add(fire);
+            if (fire.distance <= Rules.VisualRange * Rules.VisualRange) nearest.Add(fire);
         }
         nearest.Sort((a, b) => a.distance.CompareTo(b.distance));
-        for (int i = 0; i < Math.Min(nearest.Count, 8); i++) nearest[i].selected = true;
+        for (int i = 0; i < Math.Min(nearest.Count, Rules.MaxVisualFires); i++) nearest[i].selected = true;
         foreach (var fire in Live) if (!fire.selected) fire.Restore();
     }
 

@@ -109,7 +109,7 @@ internal static class Rules{
  /// Armed only while the expiry is ahead and at most 12 s away, which is ArmedSeconds, so an expiry
  /// set far in the future is rejected.
  /// </summary>
- internal static bool IsArmed(long until,long now)=>now>0&&until>now&&until-now<=12*10000000L;
+ internal static bool IsArmed(long until,long now)=>now>0&&until>now&&until-now<=ArmedSeconds*10000000L;
  internal static string Pack(int salt,long start){if(!IsSalt(salt)||Expiry(start,DurationSeconds)==0)return "";return salt.ToString(System.Globalization.CultureInfo.InvariantCulture)+":"+start.ToString(System.Globalization.CultureInfo.InvariantCulture);}
  internal static bool TryState(string raw,long now,out int salt,out long start){
   // The shortest-bounded form is a one-digit salt, a colon and up to 19 digits, 21 characters, so
