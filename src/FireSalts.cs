@@ -5,7 +5,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Reflection;
-using System.Reflection.Emit;
 using UnityEngine;
 using UnityEngine.Rendering;
 namespace FireSalts {
@@ -269,5 +268,3 @@ internal static class Registration {
  }
 }
 }
-namespace Microsoft.CodeAnalysis { internal sealed class EmbeddedAttribute:System.Attribute{} }
-namespace System.Runtime.CompilerServices { [AttributeUsage(AttributeTargets.Module,AllowMultiple=false,Inherited=false)] internal sealed class RefSafetyRulesAttribute:Attribute{ public readonly int Version; public RefSafetyRulesAttribute(int a){Version=a;} } }
