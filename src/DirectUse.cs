@@ -16,7 +16,7 @@ internal static class DirectUse
     /// no more than 50000000 ahead of now.
     /// </summary>
     internal static bool Reserved(FireRuntime fire) =>
-        fire.View.GetZDO().GetString(LeaseKey).Split('|') is [var reservedToken, var expiry] &&
+        fire.View.GetZDO().GetString(LeaseKey).Split('|') is [_, var expiry] &&
         long.TryParse(expiry, out long until) && until > Plugin.Now && until - Plugin.Now <= 50000000;
 
     internal static bool InReach(FireRuntime fire, Player player)
