@@ -8,8 +8,8 @@ internal static class EffectAssets
 {
     internal static readonly string[] Names =
         { "spark-streak", "ember", "radial-glow", "ignition-flare" };
-    internal static readonly Material?[] Materials = new Material[4];
-    private static readonly Texture2D?[] textures = new Texture2D[4];
+    internal static readonly Material?[] Materials = new Material[Names.Length];
+    private static readonly Texture2D?[] textures = new Texture2D[Names.Length];
     internal static AudioClip? Reaction;
     private static bool attempted;
 

@@ -6,7 +6,7 @@ namespace FireSalts
     internal sealed class FireAccents : IDisposable
     {
         private readonly FireRuntime fire;
-        private readonly ParticleSystem[] systems = new ParticleSystem[4];
+        private readonly ParticleSystem[] systems = new ParticleSystem[EffectAssets.Names.Length];
         private readonly GameObject root;
         private readonly AudioSource sound;
         private readonly bool fresh;
